@@ -236,7 +236,7 @@ namespace Cyritra
         //===============================================================
         public void fire_FileDownloadCompleted(object sender, int index, System.ComponentModel.AsyncCompletedEventArgs e)
         {
-            if(e != null && !e.Cancelled && e.UserState != null)
+            if(e != null && !e.Cancelled && e.Error == null && e.UserState != null)
             {
                 atDownloadUri dl = e.UserState as atDownloadUri;
                 if (dl != null)

@@ -30,14 +30,14 @@ namespace Cyritra
         }
 
         /// <summary>
-        /// Text is written without a newline, so callers append "\r\n" themselves. Each write is
-        /// flushed so the log survives an abrupt exit.
+        /// Each entry is written on a line of its own. Each write is flushed so the log survives an
+        /// abrupt exit.
         /// </summary>
         public void Log(string s, bool onlyToLogFile)
         {
             if(m_logFile != null)
             {
-                m_logFile.Write(s);
+                m_logFile.WriteLine(s);
                 m_logFile.Flush();
             }
 
@@ -67,12 +67,12 @@ namespace Cyritra
             m_logFile = null;
 
             File.Delete(Path.GetTempPath() + "atFileDownloader.log");
-            if (m_options.LogFile == null || m_options.DestFolder.Length == 0)
+            if (m_options.LogFile == null || m_options.LogFile.Length == 0)
             {
                 m_options.LogFile = Path.GetTempPath() + "atFileDownloader.log";
             }
             File.Delete(m_options.LogFile);
-            m_logFile = new StreamWriter(Path.GetTempPath() + "atFileDownloader.log");
+            m_logFile = new StreamWriter(m_options.LogFile);
 
             if (m_options.DestFolder == null || m_options.DestFolder.Length == 0)
             {
@@ -105,7 +105,7 @@ namespace Cyritra
 
             Uri listFileUriIfAvailable = null;
             // Text that is not an absolute URI throws here and is read below as a local path.
-            // file: URIs are read directly too.
+            // file: URIs are read directly too, from their local path.
             try
             {
                 listFileUriIfAvailable = new Uri(listFileOrURI);
@@ -113,6 +113,8 @@ namespace Cyritra
             catch (Exception )
             {
             }
+            if (listFileUriIfAvailable != null && listFileUriIfAvailable.IsFile)
+                listFile = listFileUriIfAvailable.LocalPath;
             if (listFileUriIfAvailable != null && !listFileUriIfAvailable.IsFile)
             {
                 try
@@ -161,7 +163,8 @@ namespace Cyritra
                         {
                             Log("Encountered unpaired URI - destination lines in \"" + listFileOrURI + "\"", false);
                             // An unpaired URI stops reading the rest of this list. Entries already
-                            // added are kept, and the exit code is left unchanged.
+                            // added are kept, and the exit code is set to -2.
+                            m_exitCode = -2;
                             break;
                         }
                         else
@@ -199,7 +202,7 @@ namespace Cyritra
 
                             if (!isInsideFolder(m_options.DestFolder, file.destination))
                             {
-                                Log("Destination \"" + file.destination + "\" in \"" + listFileOrURI + "\" is outside the destination folder\r\n", false);
+                                Log("Destination \"" + file.destination + "\" in \"" + listFileOrURI + "\" is outside the destination folder", false);
                                 m_exitCode = -2;
                                 // Only this entry is dropped. The rest of the list is still read.
                                 continue;
@@ -293,7 +296,7 @@ namespace Cyritra
                     // still counts toward completion.
                     if (index != -1)
                     {
-                        Log("FAILED to download \"" + m_fileList[index].uri.ToString() + "\"\r\n", true);
+                        Log("FAILED to download \"" + m_fileList[index].uri.ToString() + "\"", true);
                     }
                     Log(e.Error.Message, true);
                     m_exitCode = -2;
