@@ -3,14 +3,14 @@ using System.Windows.Forms;
 
 namespace Cyritra
 {
-    public static class Program
+    static class Program
     {
         /// <summary>
         /// A usage error closes, and so disposes, the form in its constructor: that form is not
         /// run, and its exit code is still returned.
         /// </summary>
         [STAThread]
-        public static int Main(string[] args)
+        static int Main(string[] args)
         {
             atFileDownloaderForm form = new atFileDownloaderForm(args);
             if (!form.IsDisposed)
