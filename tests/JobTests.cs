@@ -59,11 +59,6 @@ namespace Cyritra.Tests
             return m_folder + name;
         }
 
-        private string[] LogLines(string logFile)
-        {
-            return File.ReadAllText(logFile).Split('\n').Select(line => line.TrimEnd('\r')).ToArray();
-        }
-
         [Fact]
         public void SingleDownloadGoesToTheFolder()
         {
@@ -118,7 +113,7 @@ namespace Cyritra.Tests
 
             Assert.Equal(-2, RunProgram("-v0", "-f" + m_folder, "-l" + log, list, malformedList, missingList));
             Assert.Equal("file a", File.ReadAllText(m_folder + "ok/a.txt"));
-            string[] lines = LogLines(log);
+            string[] lines = File.ReadAllLines(log);
             Assert.Contains("FAILED to download \"" + Uri("missing.txt") + "\"", lines);
             Assert.Contains("FAILED to download \"" + Uri("missing.zip") + "\"", lines);
             Assert.Equal(2, lines.Count(line => line.Contains("(404)")));
@@ -135,7 +130,7 @@ namespace Cyritra.Tests
 
             Assert.Equal(-2, RunProgram("-v0", "-f" + m_folder, "-l" + log, list));
             Assert.Equal("file a", File.ReadAllText(m_folder + "u/a.txt"));
-            Assert.Contains("Encountered unpaired URI - destination lines in \"" + list + "\"", LogLines(log));
+            Assert.Contains("Encountered unpaired URI - destination lines in \"" + list + "\"", File.ReadAllLines(log));
         }
 
         [Fact]
