@@ -117,7 +117,7 @@ namespace Cyritra
 
                 using (atWebClient webClient = new atWebClient(this, uri, index))
                 {
-                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                      webClient.DownloadFile(uri, destinationFile);
                      fire_FileDownloadCompleted(this, index, null);
                 }               
@@ -147,7 +147,7 @@ namespace Cyritra
 
                 using (atWebClient webClient = new atWebClient(this, uri, index))
                 {
-                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                     webClient.DownloadFileAsync(uri, destinationFile, downloadUri);
                 }
             }
