@@ -22,9 +22,10 @@ namespace Cyritra
             {
                 if (s.StartsWith("-v"))
                 {
-                    if (s.Length != 3)
+                    int verboseLevel;
+                    if (s.Length != 3 || !int.TryParse(s.Substring(2), out verboseLevel))
                         return false;
-                    VerboseLevel = Convert.ToInt32(s.Substring(2));
+                    VerboseLevel = verboseLevel;
                     continue;
                 }
 

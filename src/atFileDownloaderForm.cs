@@ -290,7 +290,7 @@ namespace Cyritra
             // Cancelled completions are neither logged nor counted.
             if (e == null || !e.Cancelled)
             {
-                if (e.Error != null)
+                if (e != null && e.Error != null)
                 {
                     // An index of -1 is not tied to a list entry. Its error is still logged and it
                     // still counts toward completion.
@@ -304,7 +304,7 @@ namespace Cyritra
 
                 if (index != -1)
                 {
-                    listFiles.Items[index] = m_fileList[index].uri.ToString() + " - " + (e.Error != null?"FAILED (see log file)":"complete");
+                    listFiles.Items[index] = m_fileList[index].uri.ToString() + " - " + (e != null && e.Error != null?"FAILED (see log file)":"complete");
                 }
 
                 m_completedCount++;
