@@ -17,7 +17,7 @@ namespace Cyritra
 
         public bool ParseCommandLine(string[] args)
         {
-            char[] trimChars = new char[] { (char)34, (char)39 }; //(double) quotes
+            char[] trimChars = new char[] { '"', '\'' }; //(double) quotes
             foreach (string s in args)
             {
                 if (s.StartsWith("-v"))
@@ -80,7 +80,7 @@ namespace Cyritra
 
         public string GetUsage()
         {
-            string utility = "No spaces between switches and values, and surround values that include spaces with double quotes.\r\n" +
+            return "No spaces between switches and values, and surround values that include spaces with double quotes.\r\n" +
                 " -v<Verbose level> Range: from 0 (no UI and no user interaction), 1 (UI but not user interaction) and 2 (UI with user interaction)\r\n" +
                 " -u<URI> for file to download\r\n" +
                 " -d<File path name> to download to relative to destination folder (-f or -folder option)\r\n" +
@@ -88,7 +88,6 @@ namespace Cyritra
                 " -f<Folder> that will be created if not present to be used as root for download destination. Default is user's %temp%\r\n" +
                 " [ListFileOrURI1] [ListFileOrURI2] ... [ListFileOrURIn]\r\n File names or URIs of text files each containing a list of files to download with paris of lines for every URI and destination name.\r\n" +
                 "Returns 0 on successful download of all files.\r\nReturns -1 on partial download of files.\r\nReturns -2 for other errors.";
-            return utility;
         }
     }
 }
