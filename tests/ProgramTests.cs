@@ -13,12 +13,12 @@ namespace Cyritra.Tests
     /// against files served from 127.0.0.1. Every run rewrites atFileDownloader.log in the temp
     /// folder first, so the tests of this one class run one after another.
     /// </summary>
-    public class JobTests : IDisposable
+    public class ProgramTests : IDisposable
     {
         private readonly FileServer m_server = new FileServer();
         private readonly string m_folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) + "/";
 
-        public JobTests()
+        public ProgramTests()
         {
             Directory.CreateDirectory(m_folder);
             m_server.Files["/a.txt"] = Encoding.ASCII.GetBytes("file a");
